@@ -1,0 +1,28 @@
+#!/usr/bin/env bash
+# Builds Setup.exe, then runs it as a user does, from temporary folders with scripts written here.
+cd "$(dirname "$0")/.." || exit 1
+xbuild Setup.csproj > /tmp/setup-build.log 2>&1 || { cat /tmp/setup-build.log; echo "0 passed, 1 failed"; exit 1; }
+export MONO_IOMAP=all PATH="$PWD/stubs:$PATH"
+work=$(mktemp -d)
+trap 'rm -rf "$work"' EXIT
+passed=0 failed=0
+
+check() { # NAME CONDITION...
+  local name=$1; shift
+  if "$@"; then passed=$((passed + 1)); echo "ok   $name"; else failed=$((failed + 1)); echo "FAIL $name"; fi
+}
+
+# folder DIR [SCRIPT]: a copy of the tool in DIR, with Setup.cmd holding SCRIPT if it is given
+folder() {
+  mkdir -p "$1" && cp bin/Setup.exe "$1/"
+  [ $# -lt 2 ] || printf '%s\n' "$2" > "$1/Setup.cmd"
+}
+
+# Runs the tool with no DISPLAY from the work folder, so a window could not open; prints its exit code.
+run_no_window() { (cd "$work" && env -u DISPLAY timeout 30 mono "$1/Setup.exe" > /dev/null 2>&1; echo $?); }
+
+folder "$work/noscript" && touch "$work/noscript/NOUI.FLG"
+check "NOUI.FLG without Setup.cmd exits 0" [ "$(run_no_window "$work/noscript")" = 0 ]
+
+echo "$passed passed, $failed failed"
+[ "$failed" = 0 ]
