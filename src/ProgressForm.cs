@@ -257,8 +257,7 @@ namespace SetupTool
 
             // The script shares the executable's name, for example Setup.exe runs Setup.cmd from
             // the same folder.
-            myFileName = Path.GetFileNameWithoutExtension(
-                System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+            myFileName = Path.GetFileNameWithoutExtension(Application.ExecutablePath);
             filePath = AppDomain.CurrentDomain.BaseDirectory;
             // BaseDirectory already ends with a backslash, so the file name is appended directly.
             fullPath = filePath + myFileName + ".cmd";

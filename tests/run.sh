@@ -24,5 +24,14 @@ run_no_window() { (cd "$work" && env -u DISPLAY timeout 30 mono "$1/Setup.exe" >
 folder "$work/noscript" && touch "$work/noscript/NOUI.FLG"
 check "NOUI.FLG without Setup.cmd exits 0" [ "$(run_no_window "$work/noscript")" = 0 ]
 
+folder "$work/noui" 'pwd > ran.txt; exit 3' && touch "$work/noui/NOUI.FLG"
+rc=$(run_no_window "$work/noui")
+check "NOUI.FLG runs the script in the exe's folder and returns its exit code" \
+  [ "$rc" = 3 -a "$(cat "$work/noui/ran.txt" 2>/dev/null)" = "$work/noui" ]
+
+folder "$work/My SPTest/kit" 'touch ran.txt; exit 4'
+rc=$(run_no_window "$work/My SPTest/kit")
+check "a path with sptest in any case runs the script with no window" [ "$rc" = 4 -a -f "$work/My SPTest/kit/ran.txt" ]
+
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]
