@@ -75,8 +75,8 @@ namespace SetupTool
             while (t_Complete != true)
             {
                 Check_Current_Status(worker, e);
+                Thread.Sleep(500);
             }
-            Thread.Sleep(500);
         }
 
         private void backgroundWorker2_DoWork(object sender, DoWorkEventArgs e)
@@ -134,26 +134,25 @@ namespace SetupTool
         private void Check_Current_Status(BackgroundWorker worker,
             DoWorkEventArgs e)
         {
-            // Only the first existing marker in this order counts, so a later stage shows only
-            // while earlier markers are absent. With no marker present, the previous percentage is
-            // reported again.
+            // Markers stay in place once written, so the latest stage whose marker exists sets the
+            // percentage. With no marker present, the previous percentage is reported again.
             if (File.Exists(t_AMDSDK_Setup))
             {
                 percentComplete = 20;
             }
-            else if (File.Exists(t_IntelSDK_Setup))                            
+            if (File.Exists(t_IntelSDK_Setup))                            
             {
                 percentComplete = 40;
             }
-            else if (File.Exists(t_RealtekSDK_Setup))
+            if (File.Exists(t_RealtekSDK_Setup))
             {
                 percentComplete = 60;
             }
-            else if (File.Exists(t_HyperXSDK_Setup))
+            if (File.Exists(t_HyperXSDK_Setup))
             {
                 percentComplete = 80;
             }
-            else if (File.Exists(t_Reboot))
+            if (File.Exists(t_Reboot))
             {
                 percentComplete = 100;
 

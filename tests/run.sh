@@ -33,5 +33,14 @@ folder "$work/My SPTest/kit" 'touch ran.txt; exit 4'
 rc=$(run_no_window "$work/My SPTest/kit")
 check "a path with sptest in any case runs the script with no window" [ "$rc" = 4 -a -f "$work/My SPTest/kit/ran.txt" ]
 
+folder "$work/ui" 'for m in AMDSDK_Setup IntelXTU_Setup RealtekSDK_Setup HyperXSDK_Setup; do sleep 1; touch $m.done; done
+sleep 1; touch last.txt; touch Reboot_Chk.done; exit 5'
+touch "$work/ui/Reboot_Chk.done" "$work/ui/Old.done"
+(cd "$work" && timeout 60 xvfb-run -a mono "$work/ui/Setup.exe" > /dev/null 2>&1); rc=$?
+late=$(( $(date +%s) - $(stat -c %Y "$work/ui/last.txt" 2>/dev/null || echo 0) ))
+echo "closed $late s after the script's last step"
+check "the window follows the markers, closes soon after the last one and clears them" \
+  [ "$rc" = 5 -a "$late" -le 5 -a -z "$(ls "$work/ui" | grep '\.done$')" ]
+
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]
