@@ -71,8 +71,9 @@ namespace SetupTool
             BackgroundWorker worker = sender as BackgroundWorker;
             percentComplete = 0;
 
-            // The loop ends only once Check_Current_Status sees Reboot_Chk.done.
-            while (t_Complete != true)
+            // The loop ends only once Check_Current_Status sees Reboot_Chk.done and the script has
+            // exited, so its exit code is stored before the form closes.
+            while (t_Complete != true || backgroundWorker2.IsBusy)
             {
                 Check_Current_Status(worker, e);
                 Thread.Sleep(500);
@@ -282,6 +283,10 @@ namespace SetupTool
                     Arguments = $"/c \"{fullPath}\"",
                     WorkingDirectory = filePath
                 });
+                // The redirected output is drained, so a script that writes more than the pipe
+                // holds does not block.
+                execProcess.BeginOutputReadLine();
+                execProcess.BeginErrorReadLine();
 
                 // Wait for process end
                 execProcess.WaitForExit();
