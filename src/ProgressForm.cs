@@ -58,7 +58,7 @@ namespace SetupTool
         /// every *.done file, these included.
         /// </summary>
         string t_AMDSDK_Setup = Application.StartupPath + "\\AMDSDK_Setup.done";
-        string t_IntelSDK_Setup = Application.StartupPath + "\\IntelXTU_Setup.done";
+        string t_IntelXTU_Setup = Application.StartupPath + "\\IntelXTU_Setup.done";
         string t_RealtekSDK_Setup = Application.StartupPath + "\\RealtekSDK_Setup.done";
         string t_HyperXSDK_Setup = Application.StartupPath + "\\HyperXSDK_Setup.done";
         string t_Reboot = Application.StartupPath + "\\Reboot_Chk.done";
@@ -141,7 +141,7 @@ namespace SetupTool
             {
                 percentComplete = 20;
             }
-            if (File.Exists(t_IntelSDK_Setup))                            
+            if (File.Exists(t_IntelXTU_Setup))                            
             {
                 percentComplete = 40;
             }
