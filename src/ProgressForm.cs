@@ -221,14 +221,14 @@ namespace SetupTool
         {
             /// This forces the current directory to be where this application is installed 
 
-            string msg_NOUI = AppDomain.CurrentDomain.BaseDirectory + "\\NOUI.FLG";
+            string noUiFlag = AppDomain.CurrentDomain.BaseDirectory + "\\NOUI.FLG";
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
 
             string location = AppDomain.CurrentDomain.BaseDirectory;
 
             // A NOUI.FLG file beside the executable, or a folder path containing "sptest" in any
             // letter case, runs the script on this thread with no window.
-            if (File.Exists(msg_NOUI) || location.ToLower().Contains("sptest"))
+            if (File.Exists(noUiFlag) || location.ToLower().Contains("sptest"))
             {
                 /// NO GUI | SP TEST
                 ExecuteProcess exe = new ExecuteProcess();
