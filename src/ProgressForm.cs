@@ -252,15 +252,15 @@ namespace SetupTool
 
         public void Run()
         {
-            string myFileName, filePath, fullPath;
+            string myFileName, folderPath, fullPath;
             int exitCode = 0;
 
             // The script shares the executable's name, for example Setup.exe runs Setup.cmd from
             // the same folder.
             myFileName = Path.GetFileNameWithoutExtension(Application.ExecutablePath);
-            filePath = AppDomain.CurrentDomain.BaseDirectory;
+            folderPath = AppDomain.CurrentDomain.BaseDirectory;
             // BaseDirectory already ends with a backslash, so the file name is appended directly.
-            fullPath = filePath + myFileName + ".cmd";
+            fullPath = folderPath + myFileName + ".cmd";
 
             /// This forces the current directory to be where this application is installed 
 
@@ -281,7 +281,7 @@ namespace SetupTool
                     RedirectStandardOutput = true,
                     WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
                     Arguments = $"/c \"{fullPath}\"",
-                    WorkingDirectory = filePath
+                    WorkingDirectory = folderPath
                 });
                 // The redirected output is drained, so a script that writes more than the pipe
                 // holds does not block.
