@@ -269,10 +269,8 @@ namespace SetupTool
             // If no script is present, the exit code stays 0.
             if (File.Exists(fullPath))
             {
-                System.Diagnostics.Process execProcess = new System.Diagnostics.Process();
-
                 /// Init process
-                execProcess = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                System.Diagnostics.Process execProcess = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = "cmd.exe",
                     UseShellExecute = false,
